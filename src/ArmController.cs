@@ -419,7 +419,8 @@ public class ArmController : MonoBehaviour
     void HandleButtons(Pad p, bool inMenu)
     {
         // All buttons are sampled before the menu check so their state stays current while the
-        // menu is open. A button still held when the menu closes then gives no fresh EV_DOWN.
+        // menu is open. A button still held when the menu closes then gives no fresh EV_DOWN, and
+        // marking it as long-pressed keeps its release from giving an EV_SHORT either.
         int Ev(B b, bool v) => Events(b, v);
         int cross = Ev(B.Cross, p.cross), sqr = Ev(B.Square, p.square);
         int tri = Ev(B.Triangle, p.triangle), circ = Ev(B.Circle, p.circle);
@@ -428,7 +429,7 @@ public class ArmController : MonoBehaviour
         int up = Ev(B.Up, p.up), down = Ev(B.Down, p.down);
         int left = Ev(B.Left, p.left), right = Ev(B.Right, p.right);
 
-        if (inMenu) return;
+        if (inMenu) { for (int i = 0; i < bs.Length; i++) bs[i].longDone |= bs[i].down; return; }
 
         if ((opt & EV_LONG) != 0 && menu) { menu.Open(); return; }   // OPTIONS tenuto = menu
         if ((share & EV_DOWN) != 0 && cam) Msg("Vista: " + cam.NextView());
@@ -492,7 +493,7 @@ public class ArmController : MonoBehaviour
     public void SetLocked(bool l) { locked = l; if (l) { StopAll(); wasXyzInput = false; } }
 
     /// <summary>Messaggio nel Monitor con vibrazione; barra rossa se è un errore.</summary>
-    public void Feedback(string msg, bool error)
+    public void Feedback(string msg, bool error = false)
     {
         Msg(msg);
         if (error) { FlashRed(); Rumble(0.3f, 0.8f); }

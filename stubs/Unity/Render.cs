@@ -1,0 +1,275 @@
+// Sostituto del motore Unity: shader, materiali, texture, font, luci, telecamere, audio e Resources.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}
+
+namespace UnityEngine
+{
+    public enum LightType { Spot, Directional, Point, Area }
+
+    /// <summary>Uno shader per nome: Find dà sempre lo stesso oggetto per lo stesso nome.</summary>
+    public sealed class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> byName = new Dictionary<string, Shader>();
+        Shader() { }
+        public static Shader Find(string name)
+        {
+            if (name == null) return null;
+            if (!byName.TryGetValue(name, out var s)) byName[name] = s = new Shader { name = name };
+            return s;
+        }
+    }
+
+    /// <summary>Valori del materiale per nome di proprietà; color è _BaseColor (o _Color), mainTexture è _MainTex.</summary>
+    public class Material : Object
+    {
+        readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
+        readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
+        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
+        readonly HashSet<string> keywords = new HashSet<string>();
+        public Shader shader;
+
+        public Material(Shader shader) { this.shader = shader; }
+        public Material(Material source)
+        {
+            shader = source.shader; name = source.name;
+            foreach (var kv in source.colors) colors[kv.Key] = kv.Value;
+            foreach (var kv in source.textures) textures[kv.Key] = kv.Value;
+            foreach (var kv in source.floats) floats[kv.Key] = kv.Value;
+            keywords.UnionWith(source.keywords);
+        }
+
+        public Color color
+        {
+            get => colors.TryGetValue("_BaseColor", out var c) ? c : GetColor("_Color");
+            set { colors["_BaseColor"] = value; colors["_Color"] = value; }
+        }
+        /// <summary>_MainTex; se manca, la mappa di colore di HDRP (_BaseColorMap, poi _UnlitColorMap).</summary>
+        public Texture mainTexture
+        {
+            get => GetTexture("_MainTex") ?? GetTexture("_BaseColorMap") ?? GetTexture("_UnlitColorMap");
+            set => textures["_MainTex"] = value;
+        }
+
+        /// <summary>Come Unity, una proprietà mai impostata vale nero (0, 0, 0, 0).</summary>
+        public Color GetColor(string n) => colors.TryGetValue(n, out var c) ? c : default;
+        public void SetColor(string n, Color c) => colors[n] = c;
+        public Texture GetTexture(string n) => textures.TryGetValue(n, out var t) ? t : null;
+        public void SetTexture(string n, Texture t) => textures[n] = t;
+        public float GetFloat(string n) => floats.TryGetValue(n, out var f) ? f : 0f;
+        public void SetFloat(string n, float f) => floats[n] = f;
+        public bool HasProperty(string n) => colors.ContainsKey(n) || textures.ContainsKey(n) || floats.ContainsKey(n);
+        public void EnableKeyword(string k) => keywords.Add(k);
+        public void DisableKeyword(string k) => keywords.Remove(k);
+        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
+    }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        static Texture2D white;
+        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        /// <summary>Una sola texture bianca 4x4, condivisa.</summary>
+        public static Texture2D whiteTexture => white ??= new Texture2D(4, 4) { name = "UnityWhite" };
+    }
+
+    /// <summary>
+    /// Font dinamico: ricorda i caratteri chiesti (con dimensione e stile); quando ne arrivano di nuovi
+    /// rifà l'atlante, una texture nuova abbastanza grande per tutti, e lo annuncia con textureRebuilt.
+    /// </summary>
+    public sealed class Font : Object
+    {
+        public static event Action<Font> textureRebuilt;
+        readonly HashSet<(char c, int size, FontStyle style)> glyphs = new HashSet<(char, int, FontStyle)>();
+        long area;   // pixel occupati dai glifi nell'atlante
+        public int fontSize = 16;
+        public Material material { get; }
+
+        public Font() : this("") { }
+        public Font(string name)
+        {
+            this.name = name;
+            material = new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material" };
+            material.mainTexture = Atlas();
+        }
+
+        Texture2D Atlas()
+        {
+            int side = 256;
+            while ((long)side * side < area * 5 / 4) side *= 2;
+            return new Texture2D(side, side) { name = "Font Texture" };
+        }
+
+        public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal)
+        {
+            if (string.IsNullOrEmpty(characters)) return;
+            int s = size > 0 ? size : fontSize;
+            bool added = false;
+            foreach (var ch in characters)
+                if (glyphs.Add((ch, s, style))) { added = true; area += (long)s * s; }
+            if (!added) return;
+            material.mainTexture = Atlas();
+            textureRebuilt?.Invoke(this);
+        }
+        /// <summary>Se il carattere è già nell'atlante, in qualunque dimensione o stile.</summary>
+        public bool HasCharacter(char c) { foreach (var g in glyphs) if (g.c == c) return true; return false; }
+
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
+            => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "") { fontSize = size };
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => CreateDynamicFontFromOSFont(new[] { fontname }, size);
+
+        internal static void ClearHandlers() => textureRebuilt = null;
+    }
+
+    public class Light : Behaviour
+    {
+        public LightType type = LightType.Point;
+        public float intensity = 1f, range = 10f, spotAngle = 30f;
+        public Color color = Color.white;
+    }
+
+    public class Camera : Behaviour
+    {
+        public float fieldOfView = 60f, nearClipPlane = 0.01f, farClipPlane = 1000f;
+
+        /// <summary>La prima telecamera accesa, su un oggetto attivo con il tag MainCamera.</summary>
+        public static Camera main
+        {
+            get
+            {
+                foreach (var c in FindObjectsByType<Camera>(FindObjectsSortMode.None))
+                    if (c.enabled && c.gameObject.tag == "MainCamera") return c;
+                return null;
+            }
+        }
+
+        /// <summary>Raggio dalla telecamera attraverso il pixel dato (origine in basso a sinistra).</summary>
+        public Ray ScreenPointToRay(Vector3 pos)
+        {
+            float w = Screen.width, h = Screen.height;
+            float t = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float nx = w > 0 ? 2f * pos.x / w - 1f : 0f, ny = h > 0 ? 2f * pos.y / h - 1f : 0f;
+            var local = new Vector3(nx * t * (h > 0 ? w / h : 1f), ny * t, 1f);
+            return new Ray(transform.position, transform.rotation * local);
+        }
+    }
+
+    /// <summary>Un suono: campioni per canale, frequenza, canali e durata in secondi.</summary>
+    public sealed class AudioClip : Object
+    {
+        internal AudioClip(string name, int samples, int channels, int frequency)
+        { this.name = name; this.samples = samples; this.channels = channels; this.frequency = frequency; }
+        public int samples { get; }
+        public int channels { get; }
+        public int frequency { get; }
+        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+    }
+
+    /// <summary>
+    /// Sorgente: isPlaying vale true da Play a Stop, in loop o no (un suono non in loop non si
+    /// ferma da solo). PlayOneShot non la tocca: conta i suoni in oneShots.
+    /// </summary>
+    public class AudioSource : Behaviour
+    {
+        AudioClip clipValue;
+        int position;
+        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f;
+        public bool loop, playOnAwake = true;
+        public bool isPlaying { get; private set; }
+        /// <summary>Nomi dei suoni dati a PlayOneShot, con il volume effettivo, in ordine.</summary>
+        internal readonly List<(string clip, float volume)> oneShots = new List<(string, float)>();
+
+        public AudioClip clip
+        {
+            get => clipValue;
+            set { if (!ReferenceEquals(value, clipValue)) { clipValue = value; position = 0; isPlaying = false; } }
+        }
+        public int timeSamples
+        {
+            get => position;
+            set => position = clipValue ? Mathf.Clamp(value, 0, Mathf.Max(0, clipValue.samples - 1)) : 0;
+        }
+
+        public void Play() { if (!clipValue) return; position = 0; isPlaying = true; }
+        public void Stop() { isPlaying = false; position = 0; }
+        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
+        {
+            if (!clip) return;
+            oneShots.Add((clip.name, volume * volumeScale));
+        }
+    }
+
+    public class AudioListener : Behaviour { }
+
+    public static class Resources
+    {
+        /// <summary>Solo AudioClip: Resources/percorso.wav accanto al programma; null se manca o è illeggibile.</summary>
+        public static T Load<T>(string path) where T : Object
+        {
+            if (typeof(T) != typeof(AudioClip) && typeof(T) != typeof(Object)) return null;
+            return ReadWav(Path.Combine(AppContext.BaseDirectory, "Resources", path + ".wav")) as T;
+        }
+
+        static readonly Dictionary<string, Font> builtinFonts = new Dictionary<string, Font>();
+        /// <summary>Solo Font: uno condiviso per percorso, con quel nome.</summary>
+        public static T GetBuiltinResource<T>(string path) where T : Object
+        {
+            if (typeof(T) != typeof(Font) || path == null) return null;
+            if (!builtinFonts.TryGetValue(path, out var f)) builtinFonts[path] = f = new Font(path);
+            return f as T;
+        }
+
+        static string Id(BinaryReader rd) => System.Text.Encoding.ASCII.GetString(rd.ReadBytes(4));
+
+        /// <summary>Legge l'intestazione RIFF/WAVE: canali, frequenza e bit dal blocco fmt, lunghezza dal blocco data.</summary>
+        internal static AudioClip ReadWav(string file)
+        {
+            try
+            {
+                using var fs = File.OpenRead(file);
+                using var rd = new BinaryReader(fs);
+                if (fs.Length < 12 || Id(rd) != "RIFF") return null;
+                rd.ReadUInt32();
+                if (Id(rd) != "WAVE") return null;
+                int channels = 0, rate = 0, bits = 0;
+                long data = -1;
+                while (fs.Length - fs.Position >= 8)
+                {
+                    string id = Id(rd);
+                    long size = rd.ReadUInt32(), start = fs.Position, left = fs.Length - start;
+                    if (id == "fmt ")
+                    {
+                        if (size < 16) return null;
+                        rd.ReadUInt16(); channels = rd.ReadUInt16(); rate = (int)rd.ReadUInt32();
+                        rd.ReadUInt32(); rd.ReadUInt16(); bits = rd.ReadUInt16();
+                    }
+                    else if (id == "data") { data = Math.Min(size, left); if (channels > 0) break; }
+                    if (size > left) break;
+                    fs.Position = start + size + (size & 1);   // i blocchi sono allineati a 2 byte
+                }
+                int bytes = (bits + 7) / 8;
+                if (channels <= 0 || rate <= 0 || bytes <= 0 || data < 0) return null;
+                return new AudioClip(Path.GetFileNameWithoutExtension(file), (int)(data / (channels * bytes)), channels, rate);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is NotSupportedException)
+            { return null; }
+        }
+    }
+
+    /// <summary>Stato statico di questo file da azzerare a ogni nuova scena.</summary>
+    internal static class RenderState
+    {
+        /// <summary>Via i gestori di Font.textureRebuilt: quelli delle scene vecchie non devono più girare.</summary>
+        internal static void Reset() => Font.ClearHandlers();
+    }
+}
