@@ -29,7 +29,6 @@ namespace UnityEngine.InputSystem.Controls
         const float PRESS = 0.5f;
         public bool isPressed => value >= PRESS;
         public bool wasPressedThisFrame => value >= PRESS && prev < PRESS;
-        public bool wasReleasedThisFrame => value < PRESS && prev >= PRESS;
     }
 
     public class KeyControl : ButtonControl { }
@@ -43,14 +42,13 @@ namespace UnityEngine.InputSystem.Controls
 
     public class StickControl : Vector2Control { }
 
-    /// <summary>Croce direzionale: quattro pulsanti; il valore è (destra - sinistra, su - giù).</summary>
-    public class DpadControl : Vector2Control
+    /// <summary>Croce direzionale: quattro pulsanti.</summary>
+    public class DpadControl : InputControl
     {
         public ButtonControl up { get; } = new ButtonControl();
         public ButtonControl down { get; } = new ButtonControl();
         public ButtonControl left { get; } = new ButtonControl();
         public ButtonControl right { get; } = new ButtonControl();
-        public override Vector2 ReadValue() => new Vector2(right.value - left.value, up.value - down.value);
         internal override void Latch() { up.Latch(); down.Latch(); left.Latch(); right.Latch(); }
         internal override void Clear() { up.Clear(); down.Clear(); left.Clear(); right.Clear(); }
     }

@@ -33,7 +33,6 @@ namespace UnityEngine
     {
         public static void Log(object m) => Player.Print(m?.ToString());
         public static void LogWarning(object m) => Player.Print("Avviso: " + m);
-        public static void LogError(object m) => Player.Print("Errore: " + m);
         public static void LogException(Exception e) => Player.Print("Eccezione: " + e);
     }
 

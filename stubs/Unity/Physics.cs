@@ -14,7 +14,6 @@ namespace UnityEngine
     {
         public bool enabled = true;
         public Material sharedMaterial;
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public Bounds bounds
         {
@@ -155,7 +154,7 @@ namespace UnityEngine
                     if (b.max.x <= box.min.x || b.min.x >= box.max.x || b.max.z <= box.min.z || b.min.z >= box.max.z) continue;
                     if (b.max.y <= box.min.y + REST) support = Mathf.Max(support, b.max.y);
                 }
-                if (box.min.y - support <= REST && rb.linearVelocity.y <= 0) { rb.linearVelocity = Vector3.zero; continue; }
+                if (box.min.y - support <= REST && rb.linearVelocity.y >= 0) { rb.linearVelocity = Vector3.zero; continue; }   // fermo sopra
                 var v = rb.linearVelocity + gravity * dt;
                 var move = v * dt;
                 if (box.min.y + move.y > support) { rb.position += move; rb.linearVelocity = v; continue; }

@@ -73,6 +73,7 @@ namespace UnityEngine
             foreach (var k in list) if (!Keyboard.current.Set(k, true)) throw new ArgumentException("Tasto sconosciuto: " + k);
             if (seconds <= 0) Frame(); else Wait(seconds);
             foreach (var k in list) Keyboard.current.Set(k, false);
+            Frame();   // un frame a tasti rilasciati, così la pressione seguente è nuova
         }
         public static void Press(string key) => Hold(key);
 
@@ -80,7 +81,7 @@ namespace UnityEngine
         public static void Click(float x, float y)
         {
             Mouse.current.SetPosition(new Vector2(x, Screen.height - y));
-            Mouse.current.SetButton("left", true); Frame(); Mouse.current.SetButton("left", false);
+            Mouse.current.SetButton("left", true); Frame(); Mouse.current.SetButton("left", false); Frame();
         }
 
         /// <summary>Trascina col tasto dato di dx, dy pixel (dy verso l'alto) nel tempo dato.</summary>
@@ -99,7 +100,7 @@ namespace UnityEngine
             var g = Gamepad.current ?? throw new InvalidOperationException("Nessun controller: prima 'pad'");
             if (!g.SetButton(name, true)) throw new ArgumentException("Pulsante sconosciuto: " + name);
             if (seconds <= 0) Frame(); else Wait(seconds);
-            g.SetButton(name, false);
+            g.SetButton(name, false); Frame();
         }
         public static void Stick(bool left, float x, float y, float seconds)
         {

@@ -30,8 +30,6 @@ namespace UnityEngine
     {
         readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
-        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        readonly HashSet<string> keywords = new HashSet<string>();
         public Shader shader;
 
         public Material(Shader shader) { this.shader = shader; }
@@ -40,8 +38,6 @@ namespace UnityEngine
             shader = source.shader; name = source.name;
             foreach (var kv in source.colors) colors[kv.Key] = kv.Value;
             foreach (var kv in source.textures) textures[kv.Key] = kv.Value;
-            foreach (var kv in source.floats) floats[kv.Key] = kv.Value;
-            keywords.UnionWith(source.keywords);
         }
 
         public Color color
@@ -61,72 +57,43 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => colors[n] = c;
         public Texture GetTexture(string n) => textures.TryGetValue(n, out var t) ? t : null;
         public void SetTexture(string n, Texture t) => textures[n] = t;
-        public float GetFloat(string n) => floats.TryGetValue(n, out var f) ? f : 0f;
-        public void SetFloat(string n, float f) => floats[n] = f;
-        public bool HasProperty(string n) => colors.ContainsKey(n) || textures.ContainsKey(n) || floats.ContainsKey(n);
-        public void EnableKeyword(string k) => keywords.Add(k);
-        public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
-    public class Texture : Object
-    {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
-    }
+    public class Texture : Object { }
 
     public class Texture2D : Texture
     {
         static Texture2D white;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-        /// <summary>Una sola texture bianca 4x4, condivisa.</summary>
-        public static Texture2D whiteTexture => white ??= new Texture2D(4, 4) { name = "UnityWhite" };
+        /// <summary>Una sola texture bianca, condivisa.</summary>
+        public static Texture2D whiteTexture => white ??= new Texture2D { name = "UnityWhite" };
     }
 
     /// <summary>
     /// Font dinamico: ricorda i caratteri chiesti (con dimensione e stile); quando ne arrivano di nuovi
-    /// rifà l'atlante, una texture nuova abbastanza grande per tutti, e lo annuncia con textureRebuilt.
+    /// rifà l'atlante, una texture nuova, e lo annuncia con textureRebuilt.
     /// </summary>
     public sealed class Font : Object
     {
         public static event Action<Font> textureRebuilt;
         readonly HashSet<(char c, int size, FontStyle style)> glyphs = new HashSet<(char, int, FontStyle)>();
-        long area;   // pixel occupati dai glifi nell'atlante
-        public int fontSize = 16;
         public Material material { get; }
 
-        public Font() : this("") { }
         public Font(string name)
         {
             this.name = name;
-            material = new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material" };
-            material.mainTexture = Atlas();
-        }
-
-        Texture2D Atlas()
-        {
-            int side = 256;
-            while ((long)side * side < area * 5 / 4) side *= 2;
-            return new Texture2D(side, side) { name = "Font Texture" };
+            material = new Material(Shader.Find("GUI/Text Shader")) { mainTexture = new Texture2D() };
         }
 
         public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal)
         {
-            if (string.IsNullOrEmpty(characters)) return;
-            int s = size > 0 ? size : fontSize;
             bool added = false;
-            foreach (var ch in characters)
-                if (glyphs.Add((ch, s, style))) { added = true; area += (long)s * s; }
+            foreach (var ch in characters) added |= glyphs.Add((ch, size, style));
             if (!added) return;
-            material.mainTexture = Atlas();
+            material.mainTexture = new Texture2D { name = "Font Texture" };
             textureRebuilt?.Invoke(this);
         }
-        /// <summary>Se il carattere è già nell'atlante, in qualunque dimensione o stile.</summary>
-        public bool HasCharacter(char c) { foreach (var g in glyphs) if (g.c == c) return true; return false; }
 
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
-            => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "") { fontSize = size };
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => CreateDynamicFontFromOSFont(new[] { fontname }, size);
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames[0]);
 
         internal static void ClearHandlers() => textureRebuilt = null;
     }
@@ -134,13 +101,13 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public LightType type = LightType.Point;
-        public float intensity = 1f, range = 10f, spotAngle = 30f;
+        public float intensity = 1f;
         public Color color = Color.white;
     }
 
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.01f, farClipPlane = 1000f;
+        public float fieldOfView = 60f;
 
         /// <summary>La prima telecamera accesa, su un oggetto attivo con il tag MainCamera.</summary>
         public static Camera main
@@ -201,7 +168,6 @@ namespace UnityEngine
         }
 
         public void Play() { if (!clipValue) return; position = 0; isPlaying = true; }
-        public void Stop() { isPlaying = false; position = 0; }
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
             if (!clip) return;
