@@ -51,8 +51,7 @@ namespace UnityEngine
         /// <summary>Un elemento disegnato: tipo ("Label", "Box", "Button"), testo e rettangolo in pixel di schermo (origine in alto a sinistra, dopo GUI.matrix).</summary>
         internal struct Item { public string kind, text; public Rect rect; }
         internal static readonly List<Item> items = new List<Item>();
-        static bool clicked;
-        static float clickX, clickY;
+        static Vector2? click;   // clic sinistro del frame, in pixel della GUI
 
         public static GUISkin skin { get; set; } = new GUISkin();
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
@@ -68,8 +67,8 @@ namespace UnityEngine
         public static bool Button(Rect position, string text, GUIStyle style)
         {
             var r = Add("Button", position, text);
-            if (!clicked || clickX < r.x || clickX >= r.x + r.width || clickY < r.y || clickY >= r.y + r.height) return false;
-            clicked = false;
+            if (!(click is Vector2 c) || !r.Contains(c)) return false;
+            click = null;
             return true;
         }
 
@@ -89,9 +88,8 @@ namespace UnityEngine
         {
             items.Clear();
             var m = Mouse.current;
-            clicked = m.leftButton.wasPressedThisFrame;
             var p = m.position.ReadValue();
-            clickX = p.x; clickY = Screen.height - p.y;
+            click = m.leftButton.wasPressedThisFrame ? new Vector2(p.x, Screen.height - p.y) : (Vector2?)null;
             ResetState();
         }
 

@@ -233,6 +233,14 @@ namespace UnityEngine
         void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+        /// <summary>Scatola allineata agli assi che contiene gli otto angoli di local portati da map.</summary>
+        internal static Bounds Around(Bounds local, Func<Vector3, Vector3> map)
+        {
+            var b = new Bounds(map(local.min), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+                b.Encapsulate(map(local.center + Vector3.Scale(local.extents, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1))));
+            return b;
+        }
         public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
     }
 
@@ -295,18 +303,15 @@ namespace UnityEngine
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
 
-        // Rumore di Perlin "migliorato" 2D (tabella di permutazione classica): deterministico, circa 0..1, 0.5 sui punti interi.
+        // Rumore di Perlin "migliorato" 2D: deterministico, circa 0..1, 0.5 sui punti interi.
         static readonly int[] perm = BuildPerm();
         static int[] BuildPerm()
         {
-            int[] p = { 151,160,137,91,90,15,131,13,201,95,96,53,194,233,7,225,140,36,103,30,69,142,8,99,37,240,21,10,23,190,6,148,
-                247,120,234,75,0,26,197,62,94,252,219,203,117,35,11,32,57,177,33,88,237,149,56,87,174,20,125,136,171,168,68,175,
-                74,165,71,134,139,48,27,166,77,146,158,231,83,111,229,122,60,211,133,230,220,105,92,41,55,46,245,40,244,102,143,54,
-                65,25,63,161,1,216,80,73,209,76,132,187,208,89,18,169,200,196,135,130,116,188,159,86,164,100,109,198,173,186,3,64,
-                52,217,226,250,124,123,5,202,38,147,118,126,255,82,85,212,207,206,59,227,47,16,58,17,182,189,28,42,223,183,170,213,
-                119,248,152,2,44,154,163,70,221,153,101,155,167,43,172,9,129,22,39,253,19,98,108,110,79,113,224,232,178,185,112,104,
-                218,246,97,228,251,34,242,193,238,210,144,12,191,179,162,241,81,51,145,235,249,14,239,107,49,192,214,31,181,199,106,157,
-                184,84,204,176,115,121,50,45,127,4,150,254,138,236,205,93,222,114,67,29,24,72,243,141,128,195,78,66,215,61,156,180 };
+            // permutazione fissa di 0..255 (sempre lo stesso seme), ripetuta due volte
+            var p = new int[256];
+            for (int i = 0; i < 256; i++) p[i] = i;
+            var rnd = new System.Random(0);
+            for (int i = 255; i > 0; i--) { int j = rnd.Next(i + 1); (p[i], p[j]) = (p[j], p[i]); }
             var r = new int[512];
             for (int i = 0; i < 512; i++) r[i] = p[i & 255];
             return r;

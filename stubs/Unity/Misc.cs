@@ -98,7 +98,7 @@ namespace UnityEngine
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public struct Resolution { public int width, height; public int refreshRate; }
+    public struct Resolution { public int width, height; }
 
     /// <summary>Schermo 1920x1080 a tutto schermo; SetResolution vale dal frame successivo.</summary>
     public static class Screen
@@ -109,8 +109,7 @@ namespace UnityEngine
         static (int w, int h, FullScreenMode m)? pending;
         public static Resolution[] resolutions => new[]
         {
-            new Resolution { width = 1280, height = 720, refreshRate = 60 }, new Resolution { width = 1600, height = 900, refreshRate = 60 },
-            new Resolution { width = 1920, height = 1080, refreshRate = 60 }, new Resolution { width = 1920, height = 1080, refreshRate = 144 },
+            new Resolution { width = 1280, height = 720 }, new Resolution { width = 1600, height = 900 }, new Resolution { width = 1920, height = 1080 },
         };
         public static void SetResolution(int w, int h, FullScreenMode mode) => pending = (w, h, mode);
         internal static void Reset() { width = 1920; height = 1080; fullScreenMode = FullScreenMode.FullScreenWindow; pending = null; }

@@ -38,7 +38,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
         public float contactOffset = Physics.defaultContactOffset;
         internal virtual Bounds Local => new Bounds(Vector3.zero, Vector3.one);
         public Bounds bounds => transform.WorldBox(Local);
@@ -88,16 +87,14 @@ namespace UnityEngine
         static List<Collider> Live()
         {
             var r = new List<Collider>();
-            foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None)) if (c.Live && !c.isTrigger) r.Add(c);
+            foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None)) if (c.Live) r.Add(c);
             return r;
         }
 
         /// <summary>Collider attivi la cui scatola nel mondo tocca quella richiesta.</summary>
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation)
         {
-            var q = new Bounds(center, Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                q.Encapsulate(center + orientation * Vector3.Scale(halfExtents, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1)));
+            var q = Bounds.Around(new Bounds(Vector3.zero, halfExtents * 2), p => center + orientation * p);
             int n = 0;
             foreach (var c in Live()) if (n < results.Length && c.bounds.Intersects(q)) results[n++] = c;
             return n;

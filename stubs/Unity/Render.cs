@@ -131,20 +131,16 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Un suono: campioni per canale, frequenza, canali e durata in secondi.</summary>
+    /// <summary>Un suono: nome e campioni per canale.</summary>
     public sealed class AudioClip : Object
     {
-        internal AudioClip(string name, int samples, int channels, int frequency)
-        { this.name = name; this.samples = samples; this.channels = channels; this.frequency = frequency; }
+        internal AudioClip(string name, int samples) { this.name = name; this.samples = samples; }
         public int samples { get; }
-        public int channels { get; }
-        public int frequency { get; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
     }
 
     /// <summary>
     /// Sorgente: isPlaying vale true da Play a Stop, in loop o no (un suono non in loop non si
-    /// ferma da solo). PlayOneShot non la tocca: conta i suoni in oneShots.
+    /// ferma da solo). PlayOneShot non la tocca.
     /// </summary>
     public class AudioSource : Behaviour
     {
@@ -153,8 +149,6 @@ namespace UnityEngine
         public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f;
         public bool loop, playOnAwake = true;
         public bool isPlaying { get; private set; }
-        /// <summary>Nomi dei suoni dati a PlayOneShot, con il volume effettivo, in ordine.</summary>
-        internal readonly List<(string clip, float volume)> oneShots = new List<(string, float)>();
 
         public AudioClip clip
         {
@@ -168,11 +162,7 @@ namespace UnityEngine
         }
 
         public void Play() { if (!clipValue) return; position = 0; isPlaying = true; }
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
-        {
-            if (!clip) return;
-            oneShots.Add((clip.name, volume * volumeScale));
-        }
+        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { }
     }
 
     public class AudioListener : Behaviour { }
@@ -225,7 +215,7 @@ namespace UnityEngine
                 }
                 int bytes = (bits + 7) / 8;
                 if (channels <= 0 || rate <= 0 || bytes <= 0 || data < 0) return null;
-                return new AudioClip(Path.GetFileNameWithoutExtension(file), (int)(data / (channels * bytes)), channels, rate);
+                return new AudioClip(Path.GetFileNameWithoutExtension(file), (int)(data / (channels * bytes)));
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is NotSupportedException)
             { return null; }

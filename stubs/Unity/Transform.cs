@@ -14,7 +14,7 @@ namespace UnityEngine
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p is null || !p) p = null;
+            if (!p) p = null;
             if (ReferenceEquals(p, par)) return;
             Vector3 wp = position, sc = lossyScale; Quaternion wr = rotation;
             bool before = gameObject.activeInHierarchy;
@@ -66,18 +66,9 @@ namespace UnityEngine
             var v = Quaternion.Inverse(lr) * ((par ? par.InverseTransformPoint(p) : p) - lp);
             return new Vector3(v.x / ls.x, v.y / ls.y, v.z / ls.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         /// <summary>Scatola del mondo (allineata agli assi) che contiene il box locale dato.</summary>
-        internal Bounds WorldBox(Bounds local)
-        {
-            var b = new Bounds(TransformPoint(local.min), Vector3.zero);
-            for (int i = 1; i < 8; i++)
-                b.Encapsulate(TransformPoint(local.center + Vector3.Scale(local.extents,
-                    new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1))));
-            return b;
-        }
+        internal Bounds WorldBox(Bounds local) => Bounds.Around(local, TransformPoint);
 
         public Transform root => par ? par.root : this;
         public bool IsChildOf(Transform t) => t && (ReferenceEquals(this, t) || (par && par.IsChildOf(t)));

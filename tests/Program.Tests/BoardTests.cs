@@ -16,7 +16,7 @@ namespace Program.Tests
         // clic sulla voce finché mostra il valore voluto
         static void Set(string row, string value)
         {
-            for (int i = 0; i < 4 && !Row(row).Contains(value); i++) { Room.Click(row); Player.Frame(); }
+            for (int i = 0; i < 4 && !Row(row).Contains(value); i++) Room.Click(row);
             Assert.Contains(value, Row(row));
         }
 
@@ -25,7 +25,7 @@ namespace Program.Tests
             Room.Start();
             Set("Gioco:", game); Set("Giochi con:", side); Set("Livello del computer:", level);
             Set("I tuoi comandi:", ctl); Set("Mosse del computer:", robot);
-            Room.Click("INIZIA LA PARTITA"); Player.Frame();
+            Room.Click("INIZIA LA PARTITA");
             var b = Room.Get<BoardGameManager>();
             Assert.True(b.Active);
             return b;
@@ -309,7 +309,7 @@ namespace Program.Tests
             Assert.EndsWith("Tocca a te.", b.Status);
 
             // nuova partita dal menu (Esc) col nero e le mosse animate: il bianco del computer scorre senza braccio
-            Player.Press("esc"); Player.Frame();
+            Player.Press("esc");
             Set("Giochi con:", "Nero"); Set("Mosse del computer:", "animate");
             Room.Click("INIZIA LA PARTITA");
             Until(() => b.Status.StartsWith("Il computer muove: "), 5);

@@ -29,17 +29,16 @@ namespace Program.Tests
         // Righe della pagina Impostazioni, senza il segno della scelta.
         static string[] Settings() => Items().Where(i => i.t.Contains(":   ")).Select(i => i.t.TrimStart('>', ' ')).ToArray();
 
-        // Clic su un testo a schermo, o sulla freccia ‹ › della sua riga, e un frame col tasto alzato.
-        static void Click(string text) { Room.Click(text); Player.Frame(); }
+        // Clic sulla freccia ‹ › della riga di un testo a schermo.
         static void Arrow(string row, string a)
         {
             var r = Items().First(i => i.t.Contains(row));
             var b = Items().First(i => i.t == a && i.y == r.y);
-            Player.Click(b.x + b.w / 2, b.y + b.h / 2); Player.Frame();
+            Player.Click(b.x + b.w / 2, b.y + b.h / 2);
         }
 
-        // n pressioni, ognuna con un frame a tasto alzato dopo (le azioni al rilascio scattano lì).
-        static void Tap(string key, int n = 1) { for (int i = 0; i < n; i++) { Player.Press(key); Player.Frame(); } }
+        // n pressioni del tasto.
+        static void Tap(string key, int n = 1) { for (int i = 0; i < n; i++) Player.Press(key); }
 
         // Dal menu d'avvio, Invio su "Allenamento".
         static void Training() { Room.Start(); Player.Press("enter"); Player.Wait(0.5f); }
@@ -81,19 +80,19 @@ namespace Program.Tests
             Player.Press("esc"); Shown(">  Allenamento");  // prima di una partita Esc non fa nulla
             Player.Press("down"); Player.Press("right"); Shown(">  Gioco:   <  Dama  >");
             Arrow("Livello", "‹");  // medio -> facile
-            Click("Giochi con"); Shown(">  Giochi con:   <  Nero  >");  // clic sulla voce: il valore dopo
+            Room.Click("Giochi con"); Shown(">  Giochi con:   <  Nero  >");  // clic sulla voce: il valore dopo
             Assert.Equal((1, 1, 0), (PlayerPrefs.GetInt("m_game"), PlayerPrefs.GetInt("m_side"), PlayerPrefs.GetInt("m_level", 1)));
 
             Room.Start(fresh: false);  // scelte ritrovate
             Shown("<  Dama  >", "<  Nero  >", "<  facile  >");
-            Click("INIZIA LA PARTITA"); Player.Wait(1);  // il bianco, il computer, muove col braccio
+            Room.Click("INIZIA LA PARTITA"); Player.Wait(1);  // il bianco, il computer, muove col braccio
             Player.Press("esc"); Logs("Aspetta: il braccio sta muovendo");
             Assert.DoesNotContain("Riprendi", Room.Screen);
             for (int i = 0; i < 3600 && !Logged("Tocca a te"); i++) Player.Frame();
             Player.Press("esc"); Shown(">  Riprendi");
             Tap("space"); Assert.DoesNotContain("Riprendi", Room.Screen);
             Player.Hold("h", 2.1f); Shown("Riprendi");  // OPTIONS tenuto 2 s
-            Click("Esci"); Assert.True(Player.Quitting);
+            Room.Click("Esci"); Assert.True(Player.Quitting);
         }
 
         [Fact]
@@ -186,7 +185,7 @@ namespace Program.Tests
             Assert.Equal(-17.5f, Arm.q[0], 1);
 
             Room.Start(fresh: false); Player.Press("enter"); Player.Wait(0.5f); Shown("Sequenza 1: 2 punti");  // ricaricata
-            Player.Hold("p", 2.1f); Player.Frame();  // P tenuto: cancella
+            Player.Hold("p", 2.1f);  // P tenuto: cancella
             Logs("Sequenza 1 cancellata"); Shown("Sequenza 1: 0 punti");
             Tap("p", 101); Logs("! sequenza piena"); Shown("Sequenza 1: 100 punti");
         }
@@ -213,7 +212,7 @@ namespace Program.Tests
             Assert.Equal(0.32f, Vector3.Distance(cam.position, Arm.tcp.position), 2);
             Assert.True(Vector3.Dot(cam.forward, (Arm.tcp.position - cam.position).normalized) > Mathf.Cos(5 * Mathf.Deg2Rad));
 
-            Player.Press("esc"); Click("INIZIA LA PARTITA"); Player.Wait(3);
+            Player.Press("esc"); Room.Click("INIZIA LA PARTITA"); Player.Wait(3);
             Assert.True(cam.forward.x > 0.5f);  // dal lato del bianco
             Player.Press("c"); Logs("Vista: di fronte al braccio");
         }
@@ -221,7 +220,7 @@ namespace Program.Tests
         [Fact]
         public void Job13_SettingsPage()
         {
-            Room.Start(); Click("Impostazioni"); Shown("IMPOSTAZIONI");
+            Room.Start(); Room.Click("Impostazioni"); Shown("IMPOSTAZIONI");
             Player.Press("down"); Player.Press("right"); Shown("1920 x 1080  nativa");  // a schermo intero non cambia
             Player.Press("up"); Player.Press("right"); Player.Wait(1);  // finestra, poi 1600 x 900
             Player.Press("down"); Player.Press("left"); Player.Wait(1);
@@ -237,14 +236,14 @@ namespace Program.Tests
             Shown("fps · 1600x900 · ray tracing ON · DLSS prestazioni");
             var rows = Settings();
 
-            Room.Start(fresh: false); Player.Frame(); Click("Impostazioni");  // la risoluzione salvata vale dal 2° frame
+            Room.Start(fresh: false); Player.Frame(); Room.Click("Impostazioni");  // la risoluzione salvata vale dal 2° frame
             Assert.Equal(rows, Settings()); Shown("1600x900");
         }
 
         [Fact]
         public void Job14_Light()
         {
-            Room.Start(); Click("Impostazioni"); Tap("down", 9);  // Luce
+            Room.Start(); Room.Click("Impostazioni"); Tap("down", 9);  // Luce
             var now = DateTime.Now; var day = Room.Get<DayNight>();
             Assert.Matches($@"ora reale del computer   \(({now:HH:mm}|{now.AddMinutes(-1):HH:mm})", Room.Screen);
             Vector3 Sun() => -day.sun.transform.forward;
@@ -266,7 +265,7 @@ namespace Program.Tests
             Assert.True(Sun().z < 0 && El() > 0 && El() < want);
             Tap("right");  // tramonto: a ovest, appena sopra l'orizzonte
             Assert.True(Sun().z > 0); Assert.InRange(El(), 0, 6);
-            Room.Start(fresh: false); Click("Impostazioni"); Shown("Luce:   <  tramonto");
+            Room.Start(fresh: false); Room.Click("Impostazioni"); Shown("Luce:   <  tramonto");
         }
 
         [Fact]
@@ -283,7 +282,7 @@ namespace Program.Tests
             Pick(g); Drop(0.17f, 0.1f);  // presa, rilascio e posa nel cestino
             string r = SoundFx.Report();
             Assert.Contains("pinza_presa x1", r); Assert.Contains("pinza_rilascio x1", r); Assert.Equal(posa + 1, Posa());
-            Player.Press("esc"); Click("Impostazioni");
+            Player.Press("esc"); Room.Click("Impostazioni");
             Tap("down", 10); Tap("left", 5); Tap("down"); Tap("left", 7);  // musica ed effetti spenti
             Assert.Contains("musica in riproduzione vol 0.00", SoundFx.Report());
             Tap("esc", 2);
@@ -300,10 +299,10 @@ namespace Program.Tests
             Assert.EndsWith("luce RGBA(0.000, 0.000, 1.000, 1.000)", LastPad);  // giunti: blu
             Player.Stick(true, -1, 0, 0.5f); Assert.Equal(17.5f, Arm.q[0], 1);  // levetta sinistra: la base, come A
             Player.Button("cross"); Player.Wait(0.6f); Assert.Equal(30, Arm.q[5], 1);
-            Player.Button("l3"); Player.Frame();  // XYZ: viola
+            Player.Button("l3");  // XYZ: viola
             Logs("Modalità XYZ"); Assert.EndsWith("luce RGBA(0.700, 0.000, 1.000, 1.000)", LastPad);
-            Player.Button("l3"); Player.Button("square"); Player.Frame();
-            Player.Stick(true, 1, 0, 0.5f); Player.Button("triangle"); Player.Frame();
+            Player.Button("l3"); Player.Button("square");
+            Player.Stick(true, 1, 0, 0.5f); Player.Button("triangle");
             Logs("registrato punto 1", "avviata (ciclo)");
             Assert.EndsWith("luce RGBA(0.000, 1.000, 0.000, 1.000)", LastPad);  // riproduzione: verde
             Player.Button("circle");  // STOP: rosso e vibrazione forte
