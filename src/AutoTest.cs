@@ -11,11 +11,11 @@ public class AutoTest : MonoBehaviour
     public static bool Requested = System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-autotest") >= 0;
     const int MAX_MOVES = 12;               // mosse per partita al massimo, se non finisce prima
 
-    /// <summary>Creata una volta dopo il caricamento della prima scena, se richiesta e se c'è il menu.</summary>
+    /// <summary>Creata dopo il caricamento della prima scena, se richiesta e se c'è il menu.</summary>
     [RuntimeInitializeOnLoadMethod]
     static void Init()
     {
-        if (!Requested || FindFirstObjectByType<AutoTest>() || !FindFirstObjectByType<MainMenu>()) return;
+        if (!Requested || !FindFirstObjectByType<MainMenu>()) return;
         new GameObject("Prova automatica").AddComponent<AutoTest>();
     }
 

@@ -187,38 +187,26 @@ namespace UnityEngine
 
         static string Id(BinaryReader rd) => System.Text.Encoding.ASCII.GetString(rd.ReadBytes(4));
 
-        /// <summary>Legge l'intestazione RIFF/WAVE: canali, frequenza e bit dal blocco fmt, lunghezza dal blocco data.</summary>
+        /// <summary>Legge l'intestazione RIFF/WAVE: canali e bit dal blocco fmt, campioni dal blocco data; null se manca.</summary>
         internal static AudioClip ReadWav(string file)
         {
-            try
+            if (!File.Exists(file)) return null;
+            using var rd = new BinaryReader(File.OpenRead(file));
+            var fs = rd.BaseStream;
+            if (Id(rd) != "RIFF") return null;
+            rd.ReadUInt32();
+            if (Id(rd) != "WAVE") return null;
+            int channels = 0, bytes = 0;
+            while (fs.Length - fs.Position >= 8)
             {
-                using var fs = File.OpenRead(file);
-                using var rd = new BinaryReader(fs);
-                if (fs.Length < 12 || Id(rd) != "RIFF") return null;
-                rd.ReadUInt32();
-                if (Id(rd) != "WAVE") return null;
-                int channels = 0, rate = 0, bits = 0;
-                long data = -1;
-                while (fs.Length - fs.Position >= 8)
-                {
-                    string id = Id(rd);
-                    long size = rd.ReadUInt32(), start = fs.Position, left = fs.Length - start;
-                    if (id == "fmt ")
-                    {
-                        if (size < 16) return null;
-                        rd.ReadUInt16(); channels = rd.ReadUInt16(); rate = (int)rd.ReadUInt32();
-                        rd.ReadUInt32(); rd.ReadUInt16(); bits = rd.ReadUInt16();
-                    }
-                    else if (id == "data") { data = Math.Min(size, left); if (channels > 0) break; }
-                    if (size > left) break;
-                    fs.Position = start + size + (size & 1);   // i blocchi sono allineati a 2 byte
-                }
-                int bytes = (bits + 7) / 8;
-                if (channels <= 0 || rate <= 0 || bytes <= 0 || data < 0) return null;
-                return new AudioClip(Path.GetFileNameWithoutExtension(file), (int)(data / (channels * bytes)));
+                string id = Id(rd);
+                long size = rd.ReadUInt32(), next = fs.Position + size + (size & 1);   // i blocchi sono allineati a 2 byte
+                if (id == "fmt ") { rd.ReadUInt16(); channels = rd.ReadUInt16(); rd.ReadBytes(10); bytes = (rd.ReadUInt16() + 7) / 8; }
+                else if (id == "data" && channels > 0 && bytes > 0)
+                    return new AudioClip(Path.GetFileNameWithoutExtension(file), (int)(size / (channels * bytes)));
+                fs.Position = next;
             }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is NotSupportedException)
-            { return null; }
+            return null;
         }
     }
 
