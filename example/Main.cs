@@ -1,5 +1,6 @@
-// Avvio: la console del sostituto di Unity carica la stanza costruita da SceneBuilder.
+// Avvio: la console del sostituto di Unity carica la stanza costruita da SceneBuilder;
+// con -autotest i frame corrono da soli finché la prova automatica esce.
 public static class Start
 {
-    public static void Main() => UnityEngine.Player.Console(SceneBuilder.Build);
+    public static void Main(string[] args) => UnityEngine.Player.Console(SceneBuilder.Build, System.Array.IndexOf(args, "-autotest") >= 0);
 }

@@ -173,12 +173,13 @@ namespace UnityEngine
         }
 
         /// <summary>La console: carica la scena e legge i comandi dall'ingresso, uno per riga, fino alla fine o a Application.Quit.</summary>
-        public static void Console(Action build)
+        public static void Console(Action build, bool selfRun = false)
         {
             Out = System.Console.Out;
             Load(build, Environment.TickCount);
             Frame();
             Out.WriteLine("Pronto: scrivi help per i comandi.");
+            while (selfRun && !quit) Frame();   // i frame corrono da soli, come in Unity, fino a Application.Quit
             string line;
             while (!quit && (line = System.Console.ReadLine()) != null)
             {
@@ -186,6 +187,7 @@ namespace UnityEngine
                 catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException || e is FormatException || e is InvalidOperationException)
                 { Out.WriteLine("Comando non valido: " + e.Message); }
             }
+            PlayerPrefs.Save();   // come Unity, le preferenze si scrivono all'uscita
         }
     }
 }
