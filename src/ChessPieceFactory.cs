@@ -53,7 +53,7 @@ public static class ChessPieceFactory
         bc.size = new Vector3(BASE, h, BASE); bc.center = new Vector3(0, o + h / 2, 0);
         var g = go.GetComponent<Grabbable>();
         g.gripWidth = w;
-        g.label = NAMES[type] + (color > 0 ? " bianco" : " nero");
+        g.label = NAMES[type] + (color > 0 ? " bianc" : " ner") + (type == 4 || type == 5 ? "a" : "o");   // torre e donna sono femminili
         go.name = g.label; g.RefreshRenderers();
     }
 }

@@ -90,12 +90,12 @@ public static class SceneBuilder
         // luci: sole e luna, un raggio dalla finestra, una lampada, una candela
         var sun = Lamp("Sole", root, new Vector3(0, 3, 0), LightType.Directional, 100000f, Color.white);
         var moon = Lamp("Luna", root, new Vector3(0, 3, 0), LightType.Directional, 0.6f, new Color(0.7f, 0.8f, 1f));
-        var beam = Lamp("raggio finestra", root, new Vector3(1.5f, 1.2f, 0.3f), LightType.Spot, 3000f, Color.white);
+        var beam = Lamp("raggio finestra", root, new Vector3(-1.5f, 1.2f, 0.3f), LightType.Spot, 3000f, Color.white);
         var lamp = Lamp("lampada", root, new Vector3(-0.6f, 0.9f, 0.9f), LightType.Point, 600f, new Color(1f, 0.8f, 0.6f));
         Material glass = Mat(0.8f, 0.9f, 1f), flame = Mat(1f, 0.6f, 0.2f);
         glass.SetColor("_EmissiveColor", new Color(2f, 2.2f, 2.5f));
         flame.SetColor("_EmissiveColor", new Color(40f, 20f, 5f));
-        Part(PrimitiveType.Cube, "finestra", root, new Vector3(1.6f, 1.2f, 0.3f), new Vector3(0.02f, 8f, 1.8f), glass, false);
+        Part(PrimitiveType.Cube, "finestra", root, new Vector3(-1.6f, 1.2f, 0.3f), new Vector3(0.02f, 8f, 1.8f), glass, false);
         var candle = Node("candela", root, new Vector3(0.45f, 0, 0.4f));
         Part(PrimitiveType.Cylinder, "cera", candle, new Vector3(0, 0.04f, 0), new Vector3(0.025f, 0.04f, 0.025f), Mat(0.95f, 0.92f, 0.85f), false);
         Part(PrimitiveType.Sphere, "fiamma", candle, new Vector3(0, 0.09f, 0), new Vector3(0.008f, 0.02f, 0.008f), flame, false);
@@ -130,7 +130,7 @@ public static class SceneBuilder
         menu.training = game; menu.board = board; menu.controller = ctl; menu.cam = cam; menu.quality = quality;
         quality.volume = volume; quality.sun = sun;
         day.sun = sun; day.moon = moon; day.volume = volume;
-        day.beams = new[] { beam }; day.beamCenters = new[] { new Vector3(0.6f, 0f, 0.3f) };
+        day.beams = new[] { beam }; day.beamCenters = new[] { new Vector3(-1.6f, 1.2f, 0.3f) };
         day.lamps = new[] { lamp }; day.glass = new[] { glass }; day.lampFlames = new[] { flame };
 
         room.SetActive(true);

@@ -256,6 +256,7 @@ namespace Program.Tests
             Assert.InRange(El(), want - 3, want + 3); Shown($"sole a {El():0}°");
             Assert.True(day.sun.enabled && Sun().x < 0);  // a sud (+x è il nord)
             Assert.True(day.beams[0].enabled); Assert.False(day.lamps[0].enabled);
+            Assert.InRange(day.beams[0].transform.position.x, -1.6f, -0.55f);  // nella stanza, fra la finestra a sud e il tavolo
             float beam = day.beams[0].intensity;
             Tap("right"); Player.Wait(1);  // notte: luna, lampade accese
             Assert.False(day.sun.enabled); Assert.True(day.moon.enabled);
