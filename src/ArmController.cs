@@ -347,7 +347,7 @@ public class ArmController : MonoBehaviour
         playIdx++;
         if (playIdx >= Seq.Count)
         {
-            if (!playLoop) { mode = Mode.Manual; Msg("Sequenza terminata"); return; }
+            if (!playLoop || Seq.Count == 0) { mode = Mode.Manual; Msg("Sequenza terminata"); return; }
             playIdx = 0;
         }
         curPause = Seq[playIdx].pause;

@@ -129,9 +129,9 @@ public class GameManager : MonoBehaviour
     }
 
     /// <summary>
-    /// 75.3 seconds formats as "01:15.3".
+    /// 75.3 seconds formats as "01:15.3"; 59.97 rounds to "01:00.0".
     /// </summary>
-    static string Fmt(float t) => $"{(int)(t / 60):00}:{t % 60:00.0}";
+    static string Fmt(float t) { t = Mathf.Round(t * 10f) / 10f; return $"{(int)(t / 60):00}:{t % 60:00.0}"; }
 
     void OnGUI()
     {

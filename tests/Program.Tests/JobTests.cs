@@ -306,6 +306,8 @@ namespace Program.Tests
             Player.Stick(true, 1, 0, 0.5f); Player.Button("triangle");
             Logs("registrato punto 1", "avviata (ciclo)");
             Assert.EndsWith("luce RGBA(0.000, 1.000, 0.000, 1.000)", LastPad);  // riproduzione: verde
+            Player.Button("square", 2.1f); Player.Wait(1);  // sequenza cancellata durante il ciclo
+            Logs("Sequenza 1 cancellata", "Sequenza terminata"); Assert.DoesNotContain(Player.Log, l => l.StartsWith("Eccezione"));
             Player.Button("circle");  // STOP: rosso e vibrazione forte
             Logs("STOP"); Assert.StartsWith("pad: vibrazione 1.00", LastPad);
             Assert.EndsWith("luce RGBA(1.000, 0.000, 0.000, 1.000)", LastPad);
