@@ -54,14 +54,14 @@ public class ArmController : MonoBehaviour
     // movimento verso la prossima posizione
     bool moving;
     bool playLoop;
-    readonly float[] from_ = new float[6], to_ = new float[6];
-    readonly float[] cand = new float[6];
+    readonly float[] from_ = new float[RobotArm.NJ], to_ = new float[RobotArm.NJ];
+    readonly float[] cand = new float[RobotArm.NJ];
     float moveT0, moveDur, dwellUntil;
     int curPause;
     float stopFlashUntil;
 
     // sequenze salvate su file
-    [Serializable] class WP { public int pause; public float[] a = new float[6]; }
+    [Serializable] class WP { public int pause; public float[] a = new float[RobotArm.NJ]; }
     [Serializable] class Slot { public List<WP> wp = new List<WP>(); }
     [Serializable] class SeqFile { public Slot[] slots; }
     SeqFile seq;
@@ -226,7 +226,7 @@ public class ArmController : MonoBehaviour
     void StartMove(float[] dest, float speed)
     {
         float longest = 0;
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < RobotArm.NJ; i++)
         {
             from_[i] = arm.q[i];
             to_[i] = arm.Clamp(i, dest[i]);
@@ -253,7 +253,7 @@ public class ArmController : MonoBehaviour
         }
         // accelerazione/decelerazione dolci
         float e = t * t * (3f - 2f * t);
-        for (int i = 0; i < 6; i++) cand[i] = from_[i] + (to_[i] - from_[i]) * e;
+        for (int i = 0; i < RobotArm.NJ; i++) cand[i] = from_[i] + (to_[i] - from_[i]) * e;
         // se il passo porterebbe il braccio contro il tavolo, si ferma tutto
         if (!arm.TrySet(cand, false))
         {
@@ -267,8 +267,8 @@ public class ArmController : MonoBehaviour
 
     public void GoHome()
     {
-        var dest = new float[6];
-        for (int i = 0; i < 6; i++) dest[i] = arm.joints[i].home;
+        var dest = new float[RobotArm.NJ];
+        for (int i = 0; i < RobotArm.NJ; i++) dest[i] = arm.joints[i].home;
         mode = Mode.Manual;
         StartMove(dest, HOME_SPEED);
     }
@@ -280,7 +280,7 @@ public class ArmController : MonoBehaviour
         // moves to -35°, otherwise to 30°.
         bool closed = arm.gripper.Held || arm.q[5] > -2.5f;
         var dest = (float[])arm.q.Clone();
-        dest[5] = closed ? -35f : 30f;
+        dest[5] = closed ? RobotArm.GRIP_OPEN : RobotArm.GRIP_CLOSED;
         StartMove(dest, GRIP_SPEED);
     }
 
@@ -314,7 +314,7 @@ public class ArmController : MonoBehaviour
         var wp = new WP { pause = pause };
         // Angles are stored to 0.1°: 12.34 becomes 12.3. The whole file is rewritten on every
         // point.
-        for (int i = 0; i < 6; i++) wp.a[i] = Mathf.Round(arm.q[i] * 10f) / 10f;
+        for (int i = 0; i < RobotArm.NJ; i++) wp.a[i] = Mathf.Round(arm.q[i] * 10f) / 10f;
         Seq.Add(wp);
         SaveSeq();
         Msg("Sequenza " + (slot + 1) + ": registrato punto " + Seq.Count);
@@ -395,7 +395,7 @@ public class ArmController : MonoBehaviour
         bool inMenu = menu && menu.IsOpen;
         HandleButtons(p, inMenu);
         // durante la partita anche il tasto Esc apre il menu
-        var kb = UnityEngine.InputSystem.Keyboard.current;
+        var kb = Keyboard.current;
         if (kb != null && kb.escapeKey.wasPressedThisFrame && menu && !inMenu) menu.Open();
 
         if (!inMenu && !locked && HandleSticks(p, dt))
@@ -421,13 +421,12 @@ public class ArmController : MonoBehaviour
         // All buttons are sampled before the menu check so their state stays current while the
         // menu is open. A button still held when the menu closes then gives no fresh EV_DOWN, and
         // marking it as long-pressed keeps its release from giving an EV_SHORT either.
-        int Ev(B b, bool v) => Events(b, v);
-        int cross = Ev(B.Cross, p.cross), sqr = Ev(B.Square, p.square);
-        int tri = Ev(B.Triangle, p.triangle), circ = Ev(B.Circle, p.circle);
-        int opt = Ev(B.Options, p.options), share = Ev(B.Share, p.share);
-        int touch = Ev(B.Touch, p.touch), l3 = Ev(B.L3, p.l3);
-        int up = Ev(B.Up, p.up), down = Ev(B.Down, p.down);
-        int left = Ev(B.Left, p.left), right = Ev(B.Right, p.right);
+        int cross = Events(B.Cross, p.cross), sqr = Events(B.Square, p.square);
+        int tri = Events(B.Triangle, p.triangle), circ = Events(B.Circle, p.circle);
+        int opt = Events(B.Options, p.options), share = Events(B.Share, p.share);
+        int touch = Events(B.Touch, p.touch), l3 = Events(B.L3, p.l3);
+        int up = Events(B.Up, p.up), down = Events(B.Down, p.down);
+        int left = Events(B.Left, p.left), right = Events(B.Right, p.right);
 
         if (inMenu) { for (int i = 0; i < bs.Length; i++) bs[i].longDone |= bs[i].down; return; }
 
@@ -510,21 +509,23 @@ public class ArmController : MonoBehaviour
 
         if (!xyzMode)
         {
-            float ly = -Curve(p.lx);          // J1 base
-            float ry = Curve(p.ly);           // J2 spalla
-            float rx = Curve(p.ry);           // J3 gomito
-            float rz = (p.r1 ? 1 : 0) - (p.l1 ? 1 : 0);  // J4 polso
-            float rzz = Curve(p.rx);          // J5 rotazione polso
-            float surge = grip;               // J6 pinza
-            float[] cmd = { ly, ry, rx, rz, rzz, surge };
+            float[] cmd =
+            {
+                -Curve(p.lx),                          // J1 base
+                Curve(p.ly),                           // J2 spalla
+                Curve(p.ry),                           // J3 gomito
+                (p.r1 ? 1 : 0) - (p.l1 ? 1 : 0),       // J4 polso
+                Curve(p.rx),                           // J5 rotazione polso
+                grip,                                  // J6 pinza
+            };
             bool any = false;
             foreach (float v in cmd) if (v != 0) any = true;
             if (!any) return false;
 
             Interrupt();
-            System.Array.Copy(arm.q, cand, 6);
+            System.Array.Copy(arm.q, cand, RobotArm.NJ);
             // Each joint moves at cmd × vmax × speed per second, integrated over the frame.
-            for (int i = 0; i < 6; i++) cand[i] += cmd[i] * arm.joints[i].vmax * speed * dt;
+            for (int i = 0; i < RobotArm.NJ; i++) cand[i] += cmd[i] * arm.joints[i].vmax * speed * dt;
             if (!arm.TrySet(cand, true)) BumpTable();
             return true;
         }
@@ -558,7 +559,7 @@ public class ArmController : MonoBehaviour
             // Wanted tilt changes at 60°/s × speed and stays within -30°..250°, the same range
             // TryXyz accepts.
             xyzPhi = Mathf.Clamp(xyzPhi + tilt * 60f * speed * dt, -30f, 250f);
-            System.Array.Copy(arm.q, cand, 6);
+            System.Array.Copy(arm.q, cand, RobotArm.NJ);
             cand[4] += Curve(p.rx) * arm.joints[4].vmax * speed * dt;   // rotazione del polso
             cand[5] += grip * arm.joints[5].vmax * speed * dt;          // pinza (non è nell'IK)
             bool ok = TryXyz(xyzTarget + delta, dt);
@@ -713,7 +714,7 @@ public class ArmController : MonoBehaviour
         sb.AppendLine("Modo: " + modo);
         sb.AppendLine($"Velocità: {new[] { "lenta", "media", "veloce" }[speedLevel]}   Sequenza {slot + 1}: {Seq.Count} punti");
         sb.AppendLine();
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < RobotArm.NJ; i++)
         {
             var j = arm.joints[i];
             sb.AppendLine($"J{i + 1} {j.name,-7}{arm.q[i],7:0.0}°  {j.Micros(arm.q[i]),5} µs");
