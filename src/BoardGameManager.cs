@@ -205,11 +205,11 @@ public class BoardGameManager : MonoBehaviour
 
     // ------------------------------------------------------------ gioco
 
-    public void Begin(BoardGame g, bool humanFirst, int lvl, bool mouse, bool arm_)
+    public void Begin(BoardGame g, bool humanFirst, int lvl, bool mouse, bool useArm)
     {
         // Stopping first keeps a running coroutine from acting on the new board built below.
         StopGame();
-        game = g; human = humanFirst ? 1 : -1; level = lvl; mouseMode = mouse; robotArm = arm_;
+        game = g; human = humanFirst ? 1 : -1; level = lvl; mouseMode = mouse; robotArm = useArm;
         Build();
         moves.Clear(); lastMove = null; hint = null; selected = -1; RobotFailures = 0;
 
@@ -436,7 +436,7 @@ public class BoardGameManager : MonoBehaviour
         moves.Add(k % 2 == 0 ? (k / 2 + 1) + ". " + note : note);
         lastMove = m; hint = null; selected = -1;
         int r = game.Result();
-        if (r != 0) { state = State.Over; Status = game.ResultText(r) + (r == human ? "  HAI VINTO!" : r == -human ? "" : ""); controller.Feedback(Status); return; }
+        if (r != 0) { state = State.Over; Status = game.ResultText(r) + (r == human ? "  HAI VINTO!" : ""); controller.Feedback(Status); return; }
         Status = game.Alert();
     }
 
@@ -654,7 +654,7 @@ public class BoardGameManager : MonoBehaviour
         else ToTray(o);
     }
 
-    IEnumerator Park() { yield return MoveTcp(new Vector3(0, 0.17f, 0.07f), -35, 0.18f); }
+    IEnumerator Park() { yield return MoveTcp(new Vector3(0, 0.17f, 0.07f), RobotArm.GRIP_OPEN, 0.18f); }
 
     // ------------------------------------------------------------ braccio
 
@@ -665,7 +665,7 @@ public class BoardGameManager : MonoBehaviour
     {
         Vector3 src = o.go.transform.position;
         // The opening is the angle for the piece width plus 9 mm, but never below -35°.
-        float open = Mathf.Max(-35f, Gripper.AngleForGap(o.g.gripWidth + 0.009f));
+        float open = Mathf.Max(RobotArm.GRIP_OPEN, Gripper.AngleForGap(o.g.gripWidth + 0.009f));
         float dy = PickDy(o);
         yield return MoveTcp(new Vector3(src.x, TRAVEL_Y, src.z), open, 0.16f);
         yield return MoveTcp(src + Vector3.up * dy, open, 0.08f);
@@ -692,7 +692,7 @@ public class BoardGameManager : MonoBehaviour
             // gripper opens fully at -35°.
             Vector3 t = tray.position + new Vector3(Random.Range(-0.02f, 0.02f), 0f, Random.Range(-0.02f, 0.02f));
             yield return MoveTcp(new Vector3(t.x, 0.075f, t.z), arm.joints[5].maxDeg, 0.16f);
-            yield return Grip(-35);
+            yield return Grip(RobotArm.GRIP_OPEN);
             if (!ok) ToTray(o);
             yield return new WaitForSeconds(0.2f);
         }
@@ -721,9 +721,9 @@ public class BoardGameManager : MonoBehaviour
     // Porta la pinza al punto dato interpolando posizione, inclinazione, rotazione del polso (verso zero) e apertura.
     IEnumerator MoveTcp(Vector3 target, float grip, float speed = 0.16f)
     {
-        var cand = new float[6];
+        var cand = new float[RobotArm.NJ];
         Vector3 from = RobotArm.Forward(arm.q, out float phi0);
-        System.Array.Copy(arm.q, cand, 6);
+        System.Array.Copy(arm.q, cand, RobotArm.NJ);
         // The end pitch is solved once, preferring 180°. Intermediate points then interpolate
         // pitch from the current value toward it.
         Solve(target, 180f, cand, out float phiEnd);
@@ -736,7 +736,7 @@ public class BoardGameManager : MonoBehaviour
             float u = Mathf.Clamp01(t / dur), s = u * u * (3 - 2 * u);
             // Each frame seeds the solver with the current joints, so the solution stays on the
             // same branch.
-            System.Array.Copy(arm.q, cand, 6);
+            System.Array.Copy(arm.q, cand, RobotArm.NJ);
             cand[4] = Mathf.Lerp(r0, 0, s);
             cand[5] = Mathf.Lerp(g0, grip, s);
             if (Solve(Vector3.Lerp(from, target, s), Mathf.Lerp(phi0, phiEnd, s), cand, out _)) arm.TrySet(cand, false);
@@ -763,10 +763,10 @@ public class BoardGameManager : MonoBehaviour
         foreach (var o in objs)
         {
             int s = SquareAt(o.go.transform.position);
-            bool out_ = o.captured || o.reserve;
+            bool outOfPlay = o.captured || o.reserve;
             // A piece out of play counts as wrong when it is on the board. A piece in play counts
             // as wrong when it is not on its own square.
-            if (out_ ? s >= 0 : s != o.sq) err++;
+            if (outOfPlay ? s >= 0 : s != o.sq) err++;
         }
         return err;
     }
