@@ -173,7 +173,7 @@ public class DayNight : MonoBehaviour
         // Above 45° the moon keeps its azimuth but is held at 45° elevation.
         if (moonEl > MOON_MAX)
         {
-            moonDir = (new Vector3(moonDir.x, 0f, moonDir.z).normalized * Mathf.Cos(45f * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(45f * Mathf.Deg2Rad));
+            moonDir = (new Vector3(moonDir.x, 0f, moonDir.z).normalized * Mathf.Cos(MOON_MAX * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(MOON_MAX * Mathf.Deg2Rad));
             moonEl = MOON_MAX;
         }
 
@@ -213,12 +213,12 @@ public class DayNight : MonoBehaviour
         }
         for (int i = 0; i < beams.Length; i++)
         {
-            var b = beams[i]; float str = beamK;
-            b.enabled = str > 0.0005f;
+            var b = beams[i];
+            b.enabled = beamK > 0.0005f;
             if (!b.enabled) continue;
             // The light is offset 0.45 along the beam direction and aimed along it.
             b.transform.SetPositionAndRotation(beamCenters[i] + lightDir * 0.45f, beamRot);
-            b.intensity = beamBase[i] * str; b.color = beamColor;
+            b.intensity = beamBase[i] * beamK; b.color = beamColor;
             var hd = b.GetComponent<HDAdditionalLightData>();
             hd.shapeWidth = Mathf.Max(0.1f, extW * 2f);
             hd.shapeHeight = Mathf.Max(0.1f, extH * 2f);

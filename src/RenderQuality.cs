@@ -267,9 +267,9 @@ public class RenderQuality : MonoBehaviour
         st ??= new GUIStyle(GUI.skin.label) { fontSize = 13, alignment = TextAnchor.UpperCenter };
         st.normal.textColor = new Color(1, 1, 1, 0.75f);
         string rt = !Supported ? "ray tracing non supportato" : RayTracing ? "ray tracing ON" : "ray tracing OFF";
-        string etc = HDROutputSettings.main.active ? " · HDR" : "";
-        string up = dlss > 0 ? " · DLSS " + DLSS[dlss] : "";
-        GUI.Label(new Rect(w / 2 - 300, 4, 600, 20), $"{fps:0} fps · {Screen.width}x{Screen.height} · {rt}{etc}{up} · F3 ray tracing", st);
+        string hdrTag = HDROutputSettings.main.active ? " · HDR" : "";
+        string dlssTag = dlss > 0 ? " · DLSS " + DLSS[dlss] : "";
+        GUI.Label(new Rect(w / 2 - 300, 4, 600, 20), $"{fps:0} fps · {Screen.width}x{Screen.height} · {rt}{hdrTag}{dlssTag} · F3 ray tracing", st);
     }
 
     /// <summary>

@@ -182,8 +182,8 @@ public class RobotArm : MonoBehaviour
         float alpha = Mathf.Atan2(r, z), beta = Mathf.Atan2(L2 * Mathf.Sin(c), L1 + L2 * Mathf.Cos(c));
         float s2 = alpha - beta;
 
-        float th1 = t1, th2 = s2 * Mathf.Rad2Deg, th3 = c * Mathf.Rad2Deg, th4 = phiDeg - th2 - th3;
-        float[] s = { th1, th2, th3, th4 };
+        float th2 = s2 * Mathf.Rad2Deg, th3 = c * Mathf.Rad2Deg, th4 = phiDeg - th2 - th3;
+        float[] s = { t1, th2, th3, th4 };
         for (int i = 0; i < 4; i++) if (s[i] < joints[i].minDeg || s[i] > joints[i].maxDeg) return false;
         // Only the first four entries of outQ are written. Rotation and gripper keep their values.
         Array.Copy(s, outQ, 4);

@@ -42,7 +42,7 @@ public class TrisGame : BoardGame
     /// Each move places a new token from the reserve. Nothing is ever moved or removed.
     /// </summary>
     public override List<Op> Ops(GMove m)
-    { var l = new List<Op>(); l.Add(Op.Place(side, m.to)); return l; }
+        => new List<Op> { Op.Place(side, m.to) };
 
     private int Winner()
     {
