@@ -33,7 +33,7 @@ public abstract class BoardGame
     public abstract GMove Best(int level, int seed);
     public abstract string Notation(GMove m);
     public abstract List<Op> Ops(GMove m);
-    public abstract int Result();          // -1 prosegue, 0/1 i due colori, 2 patta
+    public abstract int Result();          // 0 prosegue, 1/-1 il colore che vince, 2 patta
     public abstract string SideName(int side);
     public abstract bool DarkSquare(int s);
     /// <summary>caselle dello stato successivo alla mossa m</summary>

@@ -49,7 +49,7 @@ public class ChessGame : BoardGame
         // CapturedSq also covers en passant, where the victim is not on m.to.
         if (m.IsCapture) list.Add(Op.Remove(b.CapturedSq(m)));
         list.Add(Op.Move(m.from, m.to));
-        // When flag bit 4 is set, the rook's move is queued after the king's.
+        // When flag 4 (castling) is set, the rook's move is queued after the king's.
         if ((m.flags & 4) != 0) list.Add(Op.Move(ChessBoard.RookFrom(m), ChessBoard.RookTo(m)));
         // Multiplying by the side turns the promoted piece type into the mover's signed code.
         if (m.promo != 0) list.Add(Op.Promote(m.to, m.promo * b.side));
